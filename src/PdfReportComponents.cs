@@ -315,7 +315,7 @@ public static class PdfReportComponents
                     {
                         // Striping applies only to premium pages. Rows 0 to 3 get white, Washi,
                         // white, Washi; without premium, every row is white.
-                        var background = ctx.PremiumInnerPages && stripeIndex % 2 == 1 ? ctx.Palette.Washi : "#FFFFFF";
+                        var background = ctx.PremiumInnerPages && stripeIndex % 2 == 1 ? ctx.Palette.Washi : Colors.White;
                         table.Cell().Background(background).BorderBottom(1).BorderColor(ctx.Palette.Line).Padding(5).Text(row.Group).FontSize(9.5f);
                         table.Cell().Background(background).BorderBottom(1).BorderColor(ctx.Palette.Line).Padding(5).Text(row.Label).FontSize(9.5f).SemiBold();
                         table.Cell().Background(background).BorderBottom(1).BorderColor(ctx.Palette.Line).Padding(5).Text(row.Value).FontSize(9.5f);
